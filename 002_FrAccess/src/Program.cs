@@ -1563,9 +1563,7 @@ namespace FrAccess
                                 sw.Write(@"""{0}"",", p0_28);
                                 sw.Write("\r\n");
                             }
-                            // company.Count() counts the properties of the object, not a number of
-                            // companies.
-                            msg = MakeSuccessResult(string.Format("会社詳細情報{0}件を取得しました。", company.Count()), a_token, r_token);
+                            msg = MakeSuccessResult(string.Format("会社詳細情報{0}件を取得しました。", 1), a_token, r_token);
                         }
                     }
                 }
@@ -1624,7 +1622,7 @@ namespace FrAccess
 
             try
             {
-                string url = "https://api.freee.co.jp/";
+                string url = Environment.GetEnvironmentVariable("FRACCESS_API_URL") ?? "https://api.freee.co.jp/";
 
                 // The base URL already ends in "/", so a leading slash on cmd is removed to avoid
                 // "//".
@@ -1865,7 +1863,7 @@ namespace FrAccess
 
             try
             {
-                string url = "https://accounts.secure.freee.co.jp/public_api/token";
+                string url = Environment.GetEnvironmentVariable("FRACCESS_TOKEN_URL") ?? "https://accounts.secure.freee.co.jp/public_api/token";
                 FormUrlEncodedContent content = new FormUrlEncodedContent(dic);
 
                 OutputLog(">>\turl     : " + url);
