@@ -182,13 +182,13 @@ namespace Tests
         [Fact]
         public void Post_creates_a_deal_from_a_shift_jis_file()
         {
-            File.WriteAllText(Out("deal.json"), "{\"company_id\":1001,\"issue_date\":\"2026-12-01\",\"type\":\"expense\",\"details\":[{\"account_item_id\":102,\"tax_code\":136,\"amount\":1080,\"description\":\"コピー用紙\"}]}", sjis);
+            File.WriteAllText(Out("deal.json"), "{\"company_id\":1001,\"issue_date\":\"2026-12-01\",\"type\":\"expense\",\"details\":[{\"account_item_id\":102,\"tax_code\":136,\"amount\":1080,\"description\":\"コピー用紙 \\\"A4\\\"\"}]}", sjis);
             string[] status = Call("deals", "post", Out("p.csv"), "", "", Out("deal.json"));
             Assert.Equal("取引1件を作成しました。", status[1]);
             JsonObject created = stub.Records["deals"].Last();
-            Assert.Equal("コピー用紙", created["details"][0]["description"].ToString());
+            Assert.Equal("コピー用紙 \"A4\"", created["details"][0]["description"].ToString());
             Assert.Equal(created["id"].ToString(), Rows("p_deals.csv").Single()[0]);
-            Assert.Equal("コピー用紙", Rows("p_deals_details.csv").Single()[12]);
+            Assert.Equal("コピー用紙 \"A4\"", Rows("p_deals_details.csv").Single()[12]);
 
             int count = stub.Records["deals"].Count;
             File.WriteAllText(Out("bad.json"), "{\"issue_date\":\"2026-12-01\"}", sjis);

@@ -278,7 +278,7 @@ namespace FrAccess
             }
             else
             {
-                string _mode = args[1];
+                string _mode = args[1].ToLower();
                 string output_path = args[2];
                 string clientid = args[3];
                 string clientsecret = args[4];
@@ -655,7 +655,7 @@ namespace FrAccess
             // The categories array is flattened into one field as a comma-terminated list.
             for (int i = 0; i < p0_16.Count(); i++)
             {
-                p0_19 += p0_16[i].ToString();
+                p0_19 += J2S(p0_16[i]);
                 p0_19 += ",";
             }
 
@@ -1641,7 +1641,7 @@ namespace FrAccess
 
 
                 OutputLog(">>\turl     : " + url);
-                _method.ToLower();
+                _method = _method.ToLower();
                 HttpMethod method = null;
                 if (_method == "get")
                 {
@@ -1830,7 +1830,7 @@ namespace FrAccess
                     {
                         if (nresult < 0)
                         {
-                            msg += string.Format("\"{0}\",\"{1}\",", -110, msg);
+                            msg += string.Format("\"{0}\",", -110);
                         }
                         else
                         {
@@ -1982,7 +1982,7 @@ namespace FrAccess
 
         /// <summary>
         /// Returns "" for a missing field. Line breaks are removed so that each record stays on one
-        /// output line.
+        /// output line, and quotes are doubled so that the value stays one quoted CSV field.
         /// </summary>
         private static string J2S(JToken item)
         {
@@ -1990,7 +1990,7 @@ namespace FrAccess
             {
                 return "";
             }
-            return item.ToString().Replace("\r", "").Replace("\n", "");
+            return item.ToString().Replace("\r", "").Replace("\n", "").Replace("\"", "\"\"");
         }
 
         private static string J2S(IEnumerable<JToken> item)
