@@ -32,10 +32,10 @@ namespace Tests
         {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             sjis = Encoding.GetEncoding("shift_jis");
-            // tests/bin/CONFIGURATION/net10.0/ -> 002_FrAccess/bin/CONFIGURATION/net452/FrAccess.exe
+            // tests/bin/CONFIGURATION/net10.0/ -> FrAccess/bin/CONFIGURATION/net452/FrAccess.exe
             DirectoryInfo bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
             string root = bin.Parent.Parent.Parent.Parent.FullName;
-            exe = Path.Combine(root, "002_FrAccess", "bin", bin.Parent.Name, "net452", "FrAccess.exe");
+            exe = Path.Combine(root, "FrAccess", "bin", bin.Parent.Name, "net452", "FrAccess.exe");
         }
 
         public void Dispose()
