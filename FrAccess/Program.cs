@@ -9,7 +9,6 @@ using tUty;
 using System.IO;
 using System.Diagnostics;
 using System.Net.Http;
-using System.Reflection;
 using Newtonsoft.Json.Linq;
 
 namespace FrAccess
@@ -22,12 +21,12 @@ namespace FrAccess
             OutputLog("======================================================================");
             OutputLog("START FrAccess");
             OutputLog("======================================================================");
-            string aaa = "";
+            string mode_arg = "";
             if (args.Length > 0)
             {
-                aaa = args[0];
+                mode_arg = args[0];
             }
-            OutputLog("\t" + aaa);
+            OutputLog("\t" + mode_arg);
             // On .NET Framework 4.5.2 the default protocol set may not include TLS 1.2, so it is
             // OR-ed in before any request is made. The existing flags are kept.
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
@@ -416,7 +415,7 @@ namespace FrAccess
                                 msg = MakeErrorMessage(error_code_base, 2, "通信結果が解析できません。");
                                 break;
                             }
-                            StreamWriter[] sw_list = new StreamWriter[5];
+                            StreamWriter[] sw_list = new StreamWriter[output_path_list.Length];
                             // This array is created for each response, and each page opens and
                             // disposes its own writers, so no file handle stays open across HTTP
                             // calls.
@@ -1594,7 +1593,6 @@ namespace FrAccess
                 }
                 else
                 {
-                    string[] first = items_refresh[0];
                     if (items_refresh[0][0] != "0")
                     {
                         str = "\"-9701\",\"トークンのリフレッシュに失敗しました。\",";
@@ -1765,8 +1763,6 @@ namespace FrAccess
 
             else
             {
-                string[] first = rs[0];
-
                 // At least three fields are required so that both tokens can be read.
                 if (rs[0][0] != "0" || rs[0].Length < 3)
                 {
@@ -1958,7 +1954,6 @@ namespace FrAccess
         {
             try
             {
-                string pathname = Assembly.GetEntryAssembly().Location;
                 string filename = Path.GetDirectoryName(Path.GetTempPath()) + "\\FrAccess.log";
                 if (!File.Exists(filename))
                 {
